@@ -166,6 +166,9 @@ namespace CalraRa
     // ===== 模态 Markdown 弹窗(用于版本信息 / 更新通知)=====
     public class MarkdownDialog : Form
     {
+        // 正文框,公告列表窗口切换公告时重绘其内容
+        protected readonly RichTextBox _body;
+
         public MarkdownDialog(string title, string markdown, string actionText, string actionUrl)
         {
             Text = title;
@@ -184,6 +187,7 @@ namespace CalraRa
                 BorderStyle = BorderStyle.None,
                 BackColor = Color.White
             };
+            _body = rtb;
             rtb.LinkClicked += (s, e) =>
             {
                 try { Process.Start(e.LinkText); } catch { }
