@@ -26,7 +26,7 @@ namespace CalraRa
             list.SelectedIndexChanged += (s, e) => ShowItem(list.SelectedIndex);
             Controls.Add(list);
 
-            if (items.Count > 0) list.SelectedIndex = 0;
+            Load += (s, e) => { if (items.Count > 0) list.SelectedIndex = 0; };
         }
 
         private void ShowItem(int i)

@@ -251,7 +251,8 @@ namespace CalraRa
             Controls.Add(bottom);
             contentPanel.BringToFront();
 
-            MarkdownRender.Apply(rtb, markdown);
+            // 句柄建好后再渲染:Mono 的 RichTextBox 在此之前会丢掉文字格式
+            Load += (s, e) => MarkdownRender.Apply(rtb, markdown);
         }
     }
 }
