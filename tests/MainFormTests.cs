@@ -9,7 +9,7 @@ namespace CalraRa.Tests
 {
     public class MainFormTests
     {
-        private static MainForm Generated(Dialogs d, params string[] lines)
+        private static MainForm Generated(params string[] lines)
         {
             MainForm f = Ui.ShowMain();
             Ui.Input(f).Text = string.Join("\r\n", lines);
@@ -30,7 +30,7 @@ namespace CalraRa.Tests
                 {
                     using (Dialogs d = new Dialogs())
                     {
-                        MainForm f = Generated(d, "  HELLO-1 ", "", "   ", "café", "Code 128", "中文");
+                        MainForm f = Generated("  HELLO-1 ", "", "   ", "café", "Code 128", "中文");
                         Ui.Pump(() => d.Seen.Count == 1);
                         Assert.Equal(new[] { "HELLO-1", "Code 128" }, Contents(f));
                         Assert.Equal(new[] { 1, 2 }, Ui.Cards(f).Select(c => c.Index));
@@ -66,17 +66,17 @@ namespace CalraRa.Tests
 
                         data["enabled"] = false;
                         s.Save(data);
-                        Generated(d, f, "X1");
+                        Refused(d, f, "X1");
                         Assert.Contains("服务端已停用", d.Seen.Last());
 
                         data["banned"] = new Dictionary<string, object> { { DeviceId.Value, "刷码过多" } };
                         s.Save(data);
-                        Generated(d, f, "X2");
+                        Refused(d, f, "X2");
                         Assert.Contains("刷码过多", d.Seen.Last());
                         Assert.Equal("本设备已被封禁", Ui.Status(f, 0).Text);
 
                         AppConfig.ServerUrl = "http://127.0.0.1:1";
-                        Generated(d, f, "X3");
+                        Refused(d, f, "X3");
                         Assert.Contains("FailClosed=false", d.Seen.Last());
                         Assert.Empty(Ui.Cards(f));
 
@@ -90,7 +90,7 @@ namespace CalraRa.Tests
                 });
         }
 
-        private static void Generated(Dialogs d, MainForm f, string line)
+        private static void Refused(Dialogs d, MainForm f, string line)
         {
             int seen = d.Seen.Count;
             Ui.Input(f).Text = line;
@@ -105,7 +105,7 @@ namespace CalraRa.Tests
             using (new StubServer(StubServer.Data()))
                 Ui.Run(() =>
                 {
-                    MainForm f = Generated(null, "AB", "CD");
+                    MainForm f = Generated("AB", "CD");
                     CheckBox chk = Ui.All<CheckBox>(f).First();
                     string[] with = Ui.Cards(f).Select(Snapshot).ToArray();
                     chk.Checked = false;
@@ -136,7 +136,7 @@ namespace CalraRa.Tests
             using (new StubServer(StubServer.Data()))
                 Ui.Run(() =>
                 {
-                    MainForm f = Generated(null, "A1", "B2", "C3", "D4");
+                    MainForm f = Generated("A1", "B2", "C3", "D4");
                     Ui.Click(Ui.Cards(f)[1]);
                     Assert.Equal("共 4 条,已选 1", Ui.Status(f, 5).Text);
                     Ui.Button(f, "反选").PerformClick();
@@ -165,7 +165,7 @@ namespace CalraRa.Tests
             using (new StubServer(StubServer.Data()))
                 Ui.Run(() =>
                 {
-                    MainForm f = Generated(null, "A1", "B2");
+                    MainForm f = Generated("A1", "B2");
                     using (Dialogs no = new Dialogs(DialogResult.No))
                     {
                         Ui.Button(f, "清空数据").PerformClick();
@@ -189,7 +189,7 @@ namespace CalraRa.Tests
             using (new StubServer(StubServer.Data()))
                 Ui.Run(() =>
                 {
-                    MainForm f = Generated(null, "A1", "B2", "C3");
+                    MainForm f = Generated("A1", "B2", "C3");
                     Ui.Button(f, "复制内容").PerformClick();
                     Assert.Equal("A1\r\nB2\r\nC3", Clipboard.GetText());
                     Ui.Click(Ui.Cards(f)[2]);
@@ -205,7 +205,7 @@ namespace CalraRa.Tests
             using (new StubServer(StubServer.Data()))
                 Ui.Run(() =>
                 {
-                    MainForm f = Generated(null, "A1", "B2", "C3");
+                    MainForm f = Generated("A1", "B2", "C3");
                     Ui.Click(Ui.Cards(f)[0]);
                     Ui.Click(Ui.Cards(f)[2]);
                     List<string> shown = new List<string>();
@@ -234,7 +234,7 @@ namespace CalraRa.Tests
             using (new StubServer(StubServer.Data()))
                 Ui.Run(() =>
                 {
-                    MainForm f = Generated(null, Enumerable.Range(1, 25).Select(i => "P" + i).ToArray());
+                    MainForm f = Generated(Enumerable.Range(1, 25).Select(i => "P" + i).ToArray());
                     Assert.Equal(2, PreviewPages(f));
                     Ui.Click(Ui.Cards(f)[24]);
                     Ui.Button(f, "删除选中").PerformClick();

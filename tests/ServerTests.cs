@@ -88,8 +88,8 @@ namespace CalraRa.Tests
             }
         }
 
-        // 启动主窗口,返回状态栏文字和期间弹出的对话框
-        private static Tuple<string, List<string>> StatusAtStart(Action setup)
+        // 启动主窗口(可再做一步操作),返回状态栏文字和期间弹出的对话框
+        private static Tuple<string, List<string>> StatusAtStart(Action setup, Action<MainForm> then = null)
         {
             string status = null;
             List<string> seen = null;
@@ -103,6 +103,7 @@ namespace CalraRa.Tests
                     Ui.Pump(() => Ui.Status(f, 0).Text != "正在检查服务端状态...");
                     Ui.Pump(() => false, 400);
                     status = Ui.Status(f, 0).Text;
+                    if (then != null) then(f);
                     seen = d.Seen;
                 }
             });
@@ -181,19 +182,7 @@ namespace CalraRa.Tests
 
         private static List<string> ClickAnnouncements()
         {
-            List<string> seen = null;
-            Ui.Run(() =>
-            {
-                using (Dialogs d = new Dialogs())
-                {
-                    MainForm f = Ui.ShowMain();
-                    Ui.Pump(() => Ui.Status(f, 0).Text != "正在检查服务端状态...");
-                    Ui.Pump(() => false, 400);
-                    Ui.Status(f, 1).PerformClick();
-                    seen = d.Seen;
-                }
-            });
-            return seen;
+            return StatusAtStart(null, f => Ui.Status(f, 1).PerformClick()).Item2;
         }
     }
 }
