@@ -70,7 +70,7 @@ namespace CalraRa
             if (string.IsNullOrEmpty(AppConfig.ServerUrl)) return null;
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(AppConfig.ServerUrl.TrimEnd('/') + path);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(AppConfig.ServerUrl + path);
                 req.Method = method;
                 req.Timeout = TimeoutMs;
                 req.ReadWriteTimeout = TimeoutMs;

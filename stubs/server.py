@@ -85,9 +85,9 @@ class Handler(BaseHTTPRequestHandler):
             path = beside(self.data_file, ".seen.json")
             with LOCK:
                 seen = read_json(path, {})
-                ids = seen.setdefault(device, [])
-                if int(fields.get("id", "0")) not in ids:
-                    ids.append(int(fields.get("id", "0")))
+                ids, seen_id = seen.setdefault(device, []), int(fields.get("id", "0"))
+                if seen_id not in ids:
+                    ids.append(seen_id)
                 with open(path, "w", encoding="utf-8") as f:
                     json.dump(seen, f)
             self.answer({"ok": True})
