@@ -10,6 +10,8 @@ namespace CalraRa
         public static string ApiKey { get; set; } = "";
         // 无法连接服务端时是否禁止生成
         public static bool FailClosed { get; set; } = true;
+        // 校验升级文件签名的 RSA 公钥(XML);为空时拒绝一切升级
+        public static string UpdateKey { get; set; } = "";
 
         public static void Load()
         {
@@ -30,6 +32,7 @@ namespace CalraRa
                     if (key.Equals("ServerUrl", StringComparison.OrdinalIgnoreCase)) ServerUrl = val.TrimEnd('/');
                     else if (key.Equals("ApiKey", StringComparison.OrdinalIgnoreCase)) ApiKey = val;
                     else if (key.Equals("FailClosed", StringComparison.OrdinalIgnoreCase) && bool.TryParse(val, out b)) FailClosed = b;
+                    else if (key.Equals("UpdateKey", StringComparison.OrdinalIgnoreCase)) UpdateKey = val;
                 }
             }
             catch

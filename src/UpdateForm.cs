@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 
 namespace CalraRa
@@ -162,6 +163,7 @@ namespace CalraRa
             if (e.Error != null) { Fail("下载失败,请改用浏览器下载。"); return; }
             if (e.Cancelled) { Fail("下载已取消。"); return; }
             if (!IsExe(_tmp)) { Fail("下载内容不是有效程序,请检查“下载地址”应为 exe 直链,或用浏览器下载。"); return; }
+            if (!IsSigned(_tmp, _url + ".sig")) { Fail("下载内容的签名校验失败,已拒绝升级。"); return; }
 
             ApplySwap();
         }
@@ -209,6 +211,22 @@ namespace CalraRa
                     if (fs.Length < 2) return false;
                     int b0 = fs.ReadByte(), b1 = fs.ReadByte();
                     return b0 == 0x4D && b1 == 0x5A; // "MZ"
+                }
+            }
+            catch { return false; }
+        }
+
+        // 用 client.ini 的 UpdateKey(RSA 公钥)校验下载地址加 .sig 处的签名(SHA-256);无公钥或不符即拒绝
+        private static bool IsSigned(string path, string sigUrl)
+        {
+            try
+            {
+                using (WebClient wc = new WebClient())
+                using (RSA rsa = RSA.Create())
+                {
+                    byte[] sig = wc.DownloadData(sigUrl);
+                    rsa.FromXmlString(AppConfig.UpdateKey);
+                    return rsa.VerifyData(File.ReadAllBytes(path), sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
             catch { return false; }

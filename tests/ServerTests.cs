@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -113,16 +115,45 @@ namespace CalraRa.Tests
         }
 
         [Fact]
-        public void UpdateDialogOpensAndDownloadsFromVersionUrl()
+        public void UpdateDialogOpensAndTakesOnlyASignedProgram()
         {
             Dictionary<string, object> data = StubServer.Data();
             using (StubServer s = new StubServer(data))
             {
-                // 不是 MZ 开头的文件:下载后被拒绝,不会替换正在运行的测试进程
-                File.WriteAllText(Path.Combine(s.Dir, "files", "CalraRa.exe"), "not a program");
+                string exe = Path.Combine(s.Dir, "files", "CalraRa.exe");
                 data["latest"] = new Dictionary<string, object> { { "version", "1.0.10" }, { "notes", "修复若干问题" }, { "url", s.Url + "/files/CalraRa.exe" } };
                 s.Save(data);
-                string label = null, downloaded = null;
+                // 两种文件都在下载后被拒绝,不会替换正在运行的测试进程:不是 MZ 开头的文件……
+                File.WriteAllText(exe, "not a program");
+                string seen = Update("不是有效程序", "not a program");
+                Assert.Contains("发现新版本 1.0.10", seen);
+                Assert.Contains("修复若干问题", seen);
+
+                // ……和途中被改过的程序:签名出自 UpdateKey 的密钥,内容却已不同
+                using (RSA rsa = RSA.Create())
+                {
+                    AppConfig.UpdateKey = rsa.ToXmlString(false);
+                    File.WriteAllBytes(exe + ".sig", rsa.SignData(Encoding.ASCII.GetBytes("MZ program"), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+                    File.WriteAllText(exe, "MZ program, changed");
+                    Update("签名校验失败", "MZ program, changed");
+                    AppConfig.UpdateKey = "";
+                }
+
+                data["latest"] = new Dictionary<string, object> { { "version", "1.0.2" }, { "notes", "" }, { "url", s.Url + "/files/CalraRa.exe" } };
+                s.Save(data);
+                Assert.Empty(StatusAtStart(null).Item2);
+            }
+        }
+
+        // 启动时弹出升级窗口,点「立即升级」,等「稍后」重新可用;核对提示和下载到 .new 的内容,返回窗口文字
+        private static string Update(string expect, string downloaded)
+        {
+            string label = null, seen = null;
+            // 万一校验失效:.old 处的目录让替换失败,测试进程不会被换掉
+            string guard = Application.ExecutablePath + ".old";
+            Directory.CreateDirectory(guard);
+            try
+            {
                 Ui.Run(() =>
                 {
                     using (Dialogs d = new Dialogs())
@@ -131,25 +162,25 @@ namespace CalraRa.Tests
                         d.Handle = u =>
                         {
                             if (!started) { started = true; Ui.Button(u, "立即升级").PerformClick(); return false; }
+                            if (!Ui.Button(u, "稍后").Enabled) return false;
                             label = Ui.All<Label>(u).First().Text;
-                            if (!label.Contains("不是有效程序")) return false;
-                            downloaded = File.ReadAllText(Application.ExecutablePath + ".new");
                             u.Close();
                             return true;
                         };
-                        MainForm f = Ui.ShowMain();
-                        Assert.True(Ui.Pump(() => downloaded != null));
-                        Assert.Contains("发现新版本 1.0.10", d.Seen.Single());
-                        Assert.Contains("修复若干问题", d.Seen.Single());
+                        Ui.ShowMain();
+                        Assert.True(Ui.Pump(() => label != null));
+                        seen = d.Seen.Single();
                     }
                 });
-                File.Delete(Application.ExecutablePath + ".new");
-                Assert.Equal("not a program", downloaded);
-
-                data["latest"] = new Dictionary<string, object> { { "version", "1.0.2" }, { "notes", "" }, { "url", s.Url + "/files/CalraRa.exe" } };
-                s.Save(data);
-                Assert.Empty(StatusAtStart(null).Item2);
             }
+            finally
+            {
+                Directory.Delete(guard);
+            }
+            Assert.Contains(expect, label);
+            Assert.Equal(downloaded, File.ReadAllText(Application.ExecutablePath + ".new"));
+            File.Delete(Application.ExecutablePath + ".new");
+            return seen;
         }
 
         [Fact]
