@@ -190,7 +190,8 @@ namespace CalraRa
             }
 
             _lbl.Text = "升级完成,正在重启…";
-            try { Process.Start(dest); } catch { }
+            try { Process.Start(dest); }
+            catch (Exception ex) { Fail("升级完成,但无法重启:" + ex.Message + ",请手动重新打开程序。"); return; }
             Environment.Exit(0);
         }
 
