@@ -569,6 +569,7 @@ namespace CalraRa
             pd.StartPosition = FormStartPosition.CenterParent;
             try { pd.ShowDialog(this); }
             catch (Exception ex) { Info("打印失败:" + ex.Message); }
+            finally { pd.Dispose(); doc.Dispose(); }
         }
 
         private void PrintPage(object sender, PrintPageEventArgs e)
