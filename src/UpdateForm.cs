@@ -225,8 +225,8 @@ namespace CalraRa
                 using (WebClient wc = new WebClient())
                 using (RSA rsa = RSA.Create())
                 {
-                    byte[] sig = wc.DownloadData(sigUrl);
                     rsa.FromXmlString(AppConfig.UpdateKey);
+                    byte[] sig = wc.DownloadData(sigUrl);
                     return rsa.VerifyData(File.ReadAllBytes(path), sig, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 }
             }
