@@ -21,7 +21,7 @@ namespace CalraRa
 
         private WebClient _wc;
         private string _tmp;
-        private bool _dl;
+        private bool _downloading;
 
         public UpdateForm(string version, string notes, string url)
         {
@@ -76,7 +76,7 @@ namespace CalraRa
             };
             var btnRow = new Panel { Dock = DockStyle.Bottom, Height = 38 };
             _btnLater = MakeBtn("稍后", false);
-            _btnLater.Click += (s, e) => { if (!_downloading()) Close(); };
+            _btnLater.Click += (s, e) => { if (!IsDownloading()) Close(); };
             _btnUpdate = MakeBtn("立即升级", true);
             _btnUpdate.Click += (s, e) => StartUpdate();
             btnRow.Controls.Add(_btnLater);
@@ -99,7 +99,7 @@ namespace CalraRa
             Load += (s, e) => MarkdownRender.Apply(_rtb, "# 发现新版本 " + version + "\n\n当前版本:v1.0.2\n\n" + notes);
         }
 
-        private bool _downloading() { return _dl; }
+        private bool IsDownloading() { return _downloading; }
 
         private Button MakeBtn(string text, bool primary)
         {
@@ -126,7 +126,7 @@ namespace CalraRa
         private void StartUpdate()
         {
             if (string.IsNullOrEmpty(_url)) return;
-            _dl = true;
+            _downloading = true;
             _btnUpdate.Enabled = false;
             _btnLater.Enabled = false;
             _bar.Visible = true;
@@ -150,14 +150,14 @@ namespace CalraRa
             }
             catch (Exception ex)
             {
-                _dl = false;
+                _downloading = false;
                 Fail("下载失败:" + ex.Message);
             }
         }
 
         private void OnDownloadDone(object sender, AsyncCompletedEventArgs e)
         {
-            _dl = false;
+            _downloading = false;
             if (_wc != null) { _wc.Dispose(); _wc = null; }
 
             if (e.Error != null) { Fail("下载失败,请改用浏览器下载。"); return; }
@@ -235,7 +235,7 @@ namespace CalraRa
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (_dl)
+            if (_downloading)
             {
                 // 下载进行中不允许关闭
                 e.Cancel = true;
