@@ -20,53 +20,52 @@ namespace CalraRa
             md = md.Replace("\r\n", "\n");
             string[] lines = md.Split('\n');
 
-            const float body = 10f;
-            string body1 = "Microsoft YaHei";
+            const float bodySize = 10f;
+            string bodyFamily = "Microsoft YaHei";
 
-            foreach (string raw in lines)
+            foreach (string line in lines)
             {
-                string line = raw;
                 string trimmed = line.TrimEnd();
 
                 if (trimmed == "---" || trimmed == "***")
                 {
-                    AppendRun(rtb, "──────────────\n", new Font(body1, body), Color.Silver);
+                    AppendRun(rtb, "──────────────\n", new Font(bodyFamily, bodySize), Color.Silver);
                     continue;
                 }
                 if (line.StartsWith("### "))
                 {
-                    AppendInline(rtb, line.Substring(4), new Font(body1, body + 1, FontStyle.Bold), Color.FromArgb(40, 46, 58));
+                    AppendInline(rtb, line.Substring(4), new Font(bodyFamily, bodySize + 1, FontStyle.Bold), Color.FromArgb(40, 46, 58));
                     rtb.AppendText("\n");
                     continue;
                 }
                 if (line.StartsWith("## "))
                 {
-                    AppendInline(rtb, line.Substring(3), new Font(body1, body + 3, FontStyle.Bold), Color.FromArgb(31, 39, 51));
+                    AppendInline(rtb, line.Substring(3), new Font(bodyFamily, bodySize + 3, FontStyle.Bold), Color.FromArgb(31, 39, 51));
                     rtb.AppendText("\n");
                     continue;
                 }
                 if (line.StartsWith("# "))
                 {
-                    AppendInline(rtb, line.Substring(2), new Font(body1, body + 5, FontStyle.Bold), Color.FromArgb(31, 39, 51));
+                    AppendInline(rtb, line.Substring(2), new Font(bodyFamily, bodySize + 5, FontStyle.Bold), Color.FromArgb(31, 39, 51));
                     rtb.AppendText("\n");
                     continue;
                 }
                 if (line.StartsWith("> "))
                 {
-                    AppendInline(rtb, "  " + line.Substring(2), new Font(body1, body, FontStyle.Italic), Color.Gray);
+                    AppendInline(rtb, "  " + line.Substring(2), new Font(bodyFamily, bodySize, FontStyle.Italic), Color.Gray);
                     rtb.AppendText("\n");
                     continue;
                 }
                 string trimmedLine = line.TrimStart();
                 if (trimmedLine.StartsWith("- ") || trimmedLine.StartsWith("* "))
                 {
-                    AppendRun(rtb, "   • ", new Font(body1, body), Color.FromArgb(60, 66, 78));
-                    AppendInline(rtb, trimmedLine.Substring(2), new Font(body1, body), Color.FromArgb(60, 66, 78));
+                    AppendRun(rtb, "   • ", new Font(bodyFamily, bodySize), Color.FromArgb(60, 66, 78));
+                    AppendInline(rtb, trimmedLine.Substring(2), new Font(bodyFamily, bodySize), Color.FromArgb(60, 66, 78));
                     rtb.AppendText("\n");
                     continue;
                 }
 
-                AppendInline(rtb, line, new Font(body1, body), Color.FromArgb(55, 61, 73));
+                AppendInline(rtb, line, new Font(bodyFamily, bodySize), Color.FromArgb(55, 61, 73));
                 rtb.AppendText("\n");
             }
 
