@@ -236,7 +236,7 @@ namespace CalraRa
             if (avail < MinCardW) avail = MinCardW;
 
             int cols = Math.Max(1, avail / (MinCardW + CardMargin * 2));
-            int w = avail / cols - 12;                     // 每列宽度:容器宽度平均分配
+            int w = avail / cols - CardMargin * 2;         // 每列宽度:容器宽度平均分配
             if (w < MinCardW) w = MinCardW;
             if (w > 520) w = 520;
             int h = 132;
