@@ -206,7 +206,7 @@ namespace CalraRa
             // Filters by type because the gallery may hold other controls; the returned list is a
             // copy, so callers can remove cards while looping over it.
             foreach (Control c in _gallery.Controls)
-                if (c is BarcodeCard) list.Add((BarcodeCard)c);
+                if (c is BarcodeCard card) list.Add(card);
             return list;
         }
 
@@ -489,7 +489,7 @@ namespace CalraRa
         {
             // A missing ban reason gets a default Markdown body.
             string md = string.IsNullOrEmpty(_banReason) ? "# 本设备已被封禁\n\n该设备已被管理员禁止生成条形码。" : "# 本设备已被封禁\n\n" + _banReason;
-            using (MarkdownDialog md2 = new MarkdownDialog("设备已被封禁", md, null, null)) { md2.ShowDialog(this); }
+            using (MarkdownDialog dlg = new MarkdownDialog("设备已被封禁", md, null, null)) { dlg.ShowDialog(this); }
         }
 
         // ---- 公告 ----
@@ -511,21 +511,20 @@ namespace CalraRa
         {
             _announcements = items;
             int unseen = 0;
-            foreach (Announcement it in items) { var ann = it; if (ann.Unseen) unseen++; }
+            foreach (Announcement ann in items) { if (ann.Unseen) unseen++; }
             _annLabel.Text = unseen > 0 ? "📢 公告 (" + unseen + ")" : "📢 公告";
             _annLabel.ForeColor = unseen > 0 ? Color.FromArgb(224, 49, 49) : Color.FromArgb(79, 110, 247);
 
             // Each unseen announcement opens in its own modal dialog in turn; it is marked seen on
             // the server only after its dialog closes, and that call runs on a pool thread without
             // error handling.
-            foreach (Announcement it in items)
+            foreach (Announcement ann in items)
             {
-                var ann = it;
                 if (!ann.Unseen) continue;
                 string md = "# " + ann.Title + "\n\n" + ann.Content;
-                using (MarkdownDialog md2 = new MarkdownDialog("公告", md, null, null))
+                using (MarkdownDialog dlg = new MarkdownDialog("公告", md, null, null))
                 {
-                    md2.ShowDialog(this);
+                    dlg.ShowDialog(this);
                 }
                 int id = ann.Id;
                 ThreadPool.QueueUserWorkItem(delegate { ApiClient.MarkSeen(id); });
@@ -560,7 +559,7 @@ namespace CalraRa
             // The index is reset at the start of each print job, so the preview and a later real
             // print both begin at the first item.
             doc.BeginPrint += delegate { _printIndex = 0; };
-            doc.PrintPage += new PrintPageEventHandler(PrintPage);
+            doc.PrintPage += PrintPage;
 
             PrintPreviewDialog pd = new PrintPreviewDialog();
             pd.Document = doc;
