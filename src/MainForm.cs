@@ -61,7 +61,7 @@ namespace CalraRa
             _annLabel.IsLink = true;
             _annLabel.LinkColor = Color.FromArgb(79, 110, 247);
             _annLabel.Click += delegate { ShowAllAnnouncements(); };
-            _deviceLabel = new ToolStripStatusLabel("设备ID: " + DeviceId.Value + "  |  v1.0.2");
+            _deviceLabel = new ToolStripStatusLabel("设备ID: " + DeviceId.Value + "  |  v" + ApiClient.AppVersion);
             _countLabel = new ToolStripStatusLabel("");
             status.Items.Add(_statusLabel);
             status.Items.Add(_annLabel);

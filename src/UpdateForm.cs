@@ -96,7 +96,7 @@ namespace CalraRa
             }
 
             // 句柄建好后再渲染:Mono 的 RichTextBox 在此之前会丢掉文字格式
-            Load += (s, e) => MarkdownRender.Apply(_rtb, "# 发现新版本 " + version + "\n\n当前版本:v1.0.2\n\n" + notes);
+            Load += (s, e) => MarkdownRender.Apply(_rtb, "# 发现新版本 " + version + "\n\n当前版本:v" + ApiClient.AppVersion + "\n\n" + notes);
         }
 
         private bool IsDownloading() { return _downloading; }
