@@ -88,8 +88,7 @@ namespace CalraRa
             for (int i = 0; i < 8; i++)
             {
                 // Takes the low 5 bits per character; the + 7 keeps later characters varying after
-                // u has shifted down to small values. Example: u = 0 gives "AAAAAAAA"? No: first
-                // char pool[0] = 'A', then u = 7 gives 'H', then u = 7 again, so "AHHHHHHH".
+                // u has shifted down to small values. Example: u = 0 gives "AHHHHHHH".
                 sb.Append(pool[(int)(u % 32)]);
                 u = u / 32 + 7;
             }
