@@ -76,7 +76,7 @@ namespace CalraRa
             };
             var btnRow = new Panel { Dock = DockStyle.Bottom, Height = 38 };
             _btnLater = MakeBtn("稍后", false);
-            _btnLater.Click += (s, e) => { if (!IsDownloading()) Close(); };
+            _btnLater.Click += (s, e) => { if (!_downloading) Close(); };
             _btnUpdate = MakeBtn("立即升级", true);
             _btnUpdate.Click += (s, e) => StartUpdate();
             btnRow.Controls.Add(_btnLater);
@@ -98,8 +98,6 @@ namespace CalraRa
             // 句柄建好后再渲染:Mono 的 RichTextBox 在此之前会丢掉文字格式
             Load += (s, e) => MarkdownRender.Apply(_rtb, "# 发现新版本 " + version + "\n\n当前版本:v" + ApiClient.AppVersion + "\n\n" + notes);
         }
-
-        private bool IsDownloading() { return _downloading; }
 
         private Button MakeBtn(string text, bool primary)
         {
